@@ -139,12 +139,7 @@ public static partial class CardMap
 			else if (key.SequenceEqual("marker-symbol"u8)) f.Icon = type == JsonTokenType.String ? IconOf(text) : NoIcon;
 		}
 
-		public override void GeometryType(ReadOnlySpan<byte> type) => _item.Geom =
-			type.SequenceEqual("Point"u8)           ? Geom.Point :
-			type.SequenceEqual("LineString"u8)      ? Geom.LineString :
-			type.SequenceEqual("MultiLineString"u8) ? Geom.MultiLineString :
-			type.SequenceEqual("Polygon"u8)         ? Geom.Polygon :
-			type.SequenceEqual("MultiPolygon"u8)    ? Geom.MultiPolygon : Geom.None;
+		public override void GeometryType(ReadOnlySpan<byte> type) => _item.Geom = GeomOf(type);
 
 		public override void Position(int depth, long part, double lon, double lat)
 		{
@@ -244,6 +239,169 @@ public static partial class CardMap
 		if (raw.Length > buffer.Length) return default;
 		return r.ValueIsEscaped ? buffer[..r.CopyString(buffer)] : r.ValueSpan;
 	}
+
+	/// <summary>The geometry types the survey knows; any other is None.</summary>
+	static Geom GeomOf(ReadOnlySpan<byte> type) =>
+		type.SequenceEqual("Point"u8)           ? Geom.Point :
+		type.SequenceEqual("LineString"u8)      ? Geom.LineString :
+		type.SequenceEqual("MultiLineString"u8) ? Geom.MultiLineString :
+		type.SequenceEqual("Polygon"u8)         ? Geom.Polygon :
+		type.SequenceEqual("MultiPolygon"u8)    ? Geom.MultiPolygon : Geom.None;
+
+	/// <summary>
+	/// Reports one document to `sink` in document order: the root's "features" and "folders",
+	/// or, with featureAtRoot, the root object as one feature. A document that is not
+	/// well-formed is walked up to the fault; a feature open there is still ended.
+	/// </summary>
+	static void Walk(ReadOnlySpan<byte> json, Sink sink, bool featureAtRoot)
+	{
+		var r = new Utf8JsonReader(json);
+		try
+		{
+			if (!r.Read() || r.TokenType != JsonTokenType.StartObject) return;
+			if (featureAtRoot)
+			{
+				Feature(ref r, sink);
+				return;
+			}
+			while (r.Read() && r.TokenType == JsonTokenType.PropertyName)
+			{
+				var features = r.ValueTextEquals("features"u8);
+				var folders = r.ValueTextEquals("folders"u8);
+				r.Read();
+				if (!(features || folders) || r.TokenType != JsonTokenType.StartArray)
+				{
+					r.Skip();
+					continue;
+				}
+				while (r.Read() && r.TokenType != JsonTokenType.EndArray)
+				{
+					if (r.TokenType != JsonTokenType.StartObject) r.Skip();
+					else if (folders) Folder(ref r, sink);
+					else Feature(ref r, sink);
+				}
+			}
+		}
+		catch (JsonException)
+		{
+			// The walk ends at the fault; ProjectPreview must not lose a project to one broken file.
+		}
+	}
+
+	/// A folder object; a missing parent is 0, and only a written false hides it.
+	static void Folder(ref Utf8JsonReader r, Sink sink)
+	{
+		Span<byte> buffer = stackalloc byte[MaxToken];
+		ulong id = 0, parent = 0;
+		var visible = true;
+		while (r.Read() && r.TokenType == JsonTokenType.PropertyName)
+		{
+			var isId = r.ValueTextEquals("id"u8);
+			var isParent = r.ValueTextEquals("parent"u8);
+			var isVisible = r.ValueTextEquals("visible"u8);
+			r.Read();
+			if (r.TokenType == JsonTokenType.String && (isId || isParent))
+			{
+				if (isId) id = Hash(Text(r, buffer));
+				else parent = Hash(Text(r, buffer));
+			}
+			else if (isVisible) visible = r.TokenType != JsonTokenType.False;
+			r.Skip();
+		}
+		sink.Folder(id, parent, visible);
+	}
+
+	/// A feature object's members, in any order; the reader ends on its closing brace.
+	static void Feature(ref Utf8JsonReader r, Sink sink)
+	{
+		Span<byte> key = stackalloc byte[MaxToken], text = stackalloc byte[MaxToken];
+		sink.FeatureStart();
+		try
+		{
+			while (r.Read() && r.TokenType == JsonTokenType.PropertyName)
+			{
+				var properties = r.ValueTextEquals("properties"u8);
+				var geometry = r.ValueTextEquals("geometry"u8);
+				r.Read();
+				if (r.TokenType != JsonTokenType.StartObject) r.Skip();
+				else if (geometry) Geometry(ref r, sink, text);
+				else if (properties) Properties(ref r, sink, key, text);
+				else r.Skip();
+			}
+		}
+		// A feature cut by a fault is still ended, so Scan and Trace, which walk the same bytes
+		// to the same fault, stay in step.
+		finally { sink.FeatureEnd(); }
+	}
+
+	/// A "properties" object: each value that is not an object or array is reported.
+	static void Properties(ref Utf8JsonReader r, Sink sink, scoped Span<byte> key, scoped Span<byte> text)
+	{
+		while (r.Read() && r.TokenType == JsonTokenType.PropertyName)
+		{
+			var name = Text(r, key);
+			r.Read();
+			if (r.TokenType is JsonTokenType.StartObject or JsonTokenType.StartArray) r.Skip();
+			else sink.Property(name, r.TokenType, Text(r, text),
+				r.TokenType == JsonTokenType.Number ? Number(r) : double.NaN);
+		}
+	}
+
+	/// A geometry object. "type" may follow "coordinates", so the coordinates are walked from a
+	/// copy of the reader once the object has ended, and only for a type the survey knows.
+	static void Geometry(ref Utf8JsonReader r, Sink sink, scoped Span<byte> buffer)
+	{
+		var known = false;
+		var coordinates = r;
+		var found = false;
+		while (r.Read() && r.TokenType == JsonTokenType.PropertyName)
+		{
+			var type = r.ValueTextEquals("type"u8);
+			var isCoordinates = r.ValueTextEquals("coordinates"u8);
+			r.Read();
+			if (type && r.TokenType == JsonTokenType.String)
+			{
+				var name = Text(r, buffer);
+				sink.GeometryType(name);
+				known = GeomOf(name) != Geom.None;
+			}
+			else if (isCoordinates && r.TokenType == JsonTokenType.StartArray)
+			{
+				coordinates = r;
+				found = true;
+			}
+			r.Skip();
+		}
+		// At depth 0 the position's part is its own array.
+		if (known && found) Positions(ref coordinates, sink, 0, coordinates.TokenStartIndex);
+	}
+
+	/// <summary>
+	/// One array of "coordinates", depth arrays below it: a position when it starts with two
+	/// numbers (lon, lat; more are ignored), else a container whose arrays are one level deeper.
+	/// `part` is the array that holds this one.
+	/// </summary>
+	static void Positions(ref Utf8JsonReader r, Sink sink, int depth, long part)
+	{
+		var self = r.TokenStartIndex;
+		var position = false;
+		var lon = double.NaN;
+		for (var i = 0; r.Read() && r.TokenType != JsonTokenType.EndArray; i++)
+		{
+			var number = r.TokenType == JsonTokenType.Number;
+			if (i == 0 && number)
+			{
+				position = true;
+				lon = Number(r);
+			}
+			else if (i == 1 && position && number) sink.Position(depth, part, lon, Number(r));
+			else if (!position && r.TokenType == JsonTokenType.StartArray) Positions(ref r, sink, depth + 1, self);
+			else r.Skip();
+		}
+	}
+
+	/// A number token's value; NaN where it does not fit a double.
+	static double Number(in Utf8JsonReader r) => r.TryGetDouble(out var d) ? d : double.NaN;
 
 	/// <summary>Where a position lands on the card: scale and offset over the Mercator unit square.</summary>
 	public readonly record struct Frame(double Scale, double OffsetX, double OffsetY, bool Wrap)

@@ -98,6 +98,12 @@ public sealed class TerrainPlan {
     static long FloorDiv(double texel) => (long)Math.Floor(texel / 256);
 }
 
+/// <summary>Тайл рельефа: зум и номер столбца и строки.</summary>
+public readonly record struct Tile(int Z, int X, int Y) {
+    /// Адрес тайла относительно базового адреса клиента ".../terrarium/".
+    public string Path => FormattableString.Invariant($"{Z}/{X}/{Y}.png");
+}
+
 /// <summary>Terrarium PNG → высоты в метрах. Декодер свой, только под формат тайла.</summary>
 public static class Terrarium {
     public const int Size = 256;

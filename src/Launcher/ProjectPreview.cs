@@ -49,7 +49,7 @@ public static class ProjectPreview
         AutomaticDecompression = DecompressionMethods.None,
     })
     {
-        BaseAddress = new Uri("https://tiles.ralvovia.example/terrarium/"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("RALVOVIA_TILES") is { Length: > 0 } tiles ? tiles : "https://tiles.ralvovia.example/terrarium/"),
         Timeout = TimeSpan.FromSeconds(10),
         MaxResponseContentBufferSize = 512 << 10,
     };
