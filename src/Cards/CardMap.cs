@@ -347,8 +347,9 @@ public static partial class CardMap
 		}
 	}
 
-	/// A geometry object. "type" may follow "coordinates", so the coordinates are walked from a
-	/// copy of the reader once the object has ended, and only for a type the survey knows.
+	/// A geometry object; only a type the survey knows gives positions. Coordinates after the
+	/// type are walked where they stand, up to any fault; coordinates before it are walked from
+	/// a copy of the reader once the object has ended.
 	static void Geometry(ref Utf8JsonReader r, Sink sink, scoped Span<byte> buffer)
 	{
 		var known = false;
@@ -367,12 +368,16 @@ public static partial class CardMap
 			}
 			else if (isCoordinates && r.TokenType == JsonTokenType.StartArray)
 			{
-				coordinates = r;
-				found = true;
+				// At depth 0 the position's part is its own array.
+				if (known) Positions(ref r, sink, 0, r.TokenStartIndex);
+				else
+				{
+					coordinates = r;
+					found = true;
+				}
 			}
 			r.Skip();
 		}
-		// At depth 0 the position's part is its own array.
 		if (known && found) Positions(ref coordinates, sink, 0, coordinates.TokenStartIndex);
 	}
 

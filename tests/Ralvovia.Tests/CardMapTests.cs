@@ -55,11 +55,13 @@ public class CardMapTests
     }
 
     [Theory]
-    [InlineData("""{"features":[""" + Line + """,{"properties":{},"geometry":{"type":"LineString","coordinates":[[10,45],[1""")]
-    [InlineData("""{"features":[""" + Line + """,]}""")]
-    public void Broken_document_keeps_the_features_before_the_fault(string json)
+    [InlineData("""{"features":[""" + Line + """,{"properties":{},"geometry":{"type":"LineString","coordinates":[[10,45],[1""", 3)]
+    [InlineData("""{"features":[""" + Line + """,]}""", 2)]
+    public void Broken_document_keeps_what_comes_before_the_fault(string json, int vertices)
     {
         var (scan, sketch) = Card(Doc(json));
+
+        Assert.Equal(vertices, scan.Vertices);
 
         Assert.True(scan.Items[0].Shown);
         Assert.Same(scan.Items[0], sketch.Lines[0].Item);

@@ -26,7 +26,7 @@ public class UninstallTests
     static bool There(string path) => Path.Exists(Path.Combine(Sandbox.Data, path));
 
     [Fact]
-    public void Run_removes_the_hubs_data_keeps_settings_unless_asked_and_reports_it()
+    public async Task Run_removes_the_hubs_data_keeps_settings_unless_asked_and_reports_it()
     {
         foreach (var f in new[] { "session.dat", "launcher.log", "previews/a.png", "settings.json" }) Put(f);
         using var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -49,7 +49,7 @@ public class UninstallTests
         try
         {
             Uninstall.Run(false);
-            Assert.Equal("""{"event":"uninstall"}""", received.Result);
+            Assert.Equal("""{"event":"uninstall"}""", await received);
         }
         finally
         {
