@@ -83,15 +83,13 @@ public class CardMapTests
         Assert.Single(sketch.Points);
     }
 
-    static SKBitmap Decode(byte[] png) => SKBitmap.Decode(png);
-
     [Fact]
     public void Card_without_relief_gets_its_own_topography()
     {
         var a = ProjectPreview.Draw(new CardMap.Sketch(), null, 1);
         var b = ProjectPreview.Draw(new CardMap.Sketch(), null, 0xDEADBEEF);
 
-        using var card = Decode(a);
+        using var card = SKBitmap.Decode(a);
         Assert.Contains(card.Pixels, p => p != CardMap.Plate);
         Assert.NotEqual(a, b);
         Assert.Equal(a, ProjectPreview.Draw(new CardMap.Sketch(), null, 1));

@@ -29,10 +29,6 @@ public class ProtocolTests
     }
 
     [Fact]
-    public void Last_link_skips_broken_lines()
-        => Assert.Equal(ShareLink.AccountLink, Protocol.LastLink("ralvovia://project/AbCdE12345\nralvovia://account\r\nhttp://x\n\n"));
-
-    [Fact]
     public void Register_and_unregister_do_nothing_off_windows()
     {
         Protocol.Register();

@@ -49,7 +49,7 @@ public class UninstallTests
         try
         {
             Uninstall.Run(false);
-            Assert.Equal("""{"event":"uninstall"}""", await received);
+            Assert.Equal("""{"event":"uninstall"}""", await received.WaitAsync(TimeSpan.FromSeconds(10)));
         }
         finally
         {
