@@ -62,7 +62,6 @@ public class CardMapTests
         var (scan, sketch) = Card(Doc(json));
 
         Assert.Equal(vertices, scan.Vertices);
-
         Assert.True(scan.Items[0].Shown);
         Assert.Same(scan.Items[0], sketch.Lines[0].Item);
     }

@@ -23,12 +23,14 @@ public class ProjectPreviewTests
         throw new HttpRequestException("нет сети");
     }
 
-    static string Project(string track = """{"type":"Feature","properties":{},"geometry":{"type":"LineString","coordinates":[[42.40,43.24],[42.46,43.27]]}}""")
+    const string Track = """{"type":"Feature","properties":{},"geometry":{"type":"LineString","coordinates":[[42.40,43.24],[42.46,43.27]]}}""";
+
+    static string Project()
     {
         var dir = Sandbox.NewDir();
         Directory.CreateDirectory(Path.Combine(dir, "tracks"));
         File.WriteAllText(Path.Combine(dir, "project.json"), """{"folders":[],"features":[]}""");
-        File.WriteAllText(Path.Combine(dir, "tracks", "a.geojson"), track);
+        File.WriteAllText(Path.Combine(dir, "tracks", "a.geojson"), Track);
         return dir;
     }
 
