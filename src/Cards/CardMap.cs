@@ -75,9 +75,10 @@ public static partial class CardMap
 		public double MinX2 = double.MaxValue, MaxX2 = double.MinValue;  // split at the prime meridian
 		public double MinY = double.MaxValue,  MaxY = double.MinValue;   // Mercator y, unit square
 
-		/// Great-circle length, and the last position it was measured from.
+		/// Great-circle length, and the last position it was measured from and its part.
 		public double Meters;
 		public double LastLat, LastLon = double.NaN;
+		public long LastPart;
 
 		/// Resolved visibility and the count of accepted positions.
 		public bool Shown;
@@ -160,8 +161,9 @@ public static partial class CardMap
 			f.MinX2 = Math.Min(f.MinX2, y); f.MaxX2 = Math.Max(f.MaxX2, y);
 			f.MinY = Math.Min(f.MinY, my); f.MaxY = Math.Max(f.MaxY, my);
 
-			// Length runs from the feature's previous accepted position.
-			if (!double.IsNaN(f.LastLon)) f.Meters += CardMap.Meters(f.LastLat, f.LastLon, lat, lon);
+			// Length runs from the feature's previous accepted position in the same part.
+			if (!double.IsNaN(f.LastLon) && part == f.LastPart) f.Meters += CardMap.Meters(f.LastLat, f.LastLon, lat, lon);
+			f.LastPart = part;
 			f.LastLon = lon;
 			f.LastLat = lat;
 		}

@@ -39,6 +39,15 @@ public class CardMapTests
         Assert.Equal(Array.IndexOf(CardMap.IconIds, "camp"), Assert.Single(sketch.Points).Icon);
     }
 
+    [Fact]
+    public void Track_length_leaves_out_the_gap_between_its_lines()
+    {
+        var scan = CardMap.Scan([Doc("""{"features":[{"properties":{},"geometry":{"type":"MultiLineString","coordinates":""" +
+            """[[[10,45],[10,46]],[[20,45],[20,46]]]}}]}""")]);
+
+        Assert.Equal(2 * 111_195.08, scan.Meters, 0.02);
+    }
+
     [Theory]
     [InlineData("""{"folders":[{"id":"a","visible":false},{"id":"b","parent":"a"}],"features":[""" +
         """{"properties":{"folder":"b"},"geometry":{"type":"LineString","coordinates":[[10,45],[10,46]]}}]}""")]
