@@ -154,11 +154,11 @@ public static partial class CardMap
 			var x = (lon + 180) / 360;
 			// The second frame moves negative longitudes up by 360, so it runs from 0.5 to 1.5.
 			// Longitude -170 lands at 1.028 there, against 0.028 in the first frame.
-			var y = ((lon < 0 ? lon + 360 : lon) + 180) / 360;
+			var x2 = ((lon < 0 ? lon + 360 : lon) + 180) / 360;
 			var my = MercY(lat);
 
 			f.MinX = Math.Min(f.MinX, x);  f.MaxX = Math.Max(f.MaxX, x);
-			f.MinX2 = Math.Min(f.MinX2, y); f.MaxX2 = Math.Max(f.MaxX2, y);
+			f.MinX2 = Math.Min(f.MinX2, x2); f.MaxX2 = Math.Max(f.MaxX2, x2);
 			f.MinY = Math.Min(f.MinY, my); f.MaxY = Math.Max(f.MaxY, my);
 
 			// Length runs from the feature's previous accepted position in the same part.
@@ -223,8 +223,8 @@ public static partial class CardMap
 	public static Survey Scan(IReadOnlyList<Source> sources)
 	{
 		var survey = new Survey();
-		foreach (var part in sources)
-			Walk(part.Json.Span, survey, part.FeatureAtRoot);
+		foreach (var source in sources)
+			Walk(source.Json.Span, survey, source.FeatureAtRoot);
 		survey.Resolve();
 		return survey;
 	}
@@ -448,8 +448,8 @@ public static partial class CardMap
 	{
 		var tracer = new Tracer(survey, frame, StrideOf(survey));
 		if (survey.Vertices > 0)
-			foreach (var part in sources)
-				Walk(part.Json.Span, tracer, part.FeatureAtRoot);
+			foreach (var source in sources)
+				Walk(source.Json.Span, tracer, source.FeatureAtRoot);
 		return tracer.Sketch;
 	}
 

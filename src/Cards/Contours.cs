@@ -128,15 +128,15 @@ public static class Contours
         for (int j = 0; j < gh - 1; j++)
             for (int i = 0; i < gw - 1; i++)
             {
-                float q = g[j * gw + i], e = g[j * gw + i + 1], h = g[(j + 1) * gw + i + 1],
-                    d = g[(j + 1) * gw + i];
+                float nw = g[j * gw + i], ne = g[j * gw + i + 1], se = g[(j + 1) * gw + i + 1],
+                    sw = g[(j + 1) * gw + i];
                 // Squares whose corners are all at or below zero, or that hold any NaN corner,
                 // count as unobserved and add nothing, matching what Trace skips.
-                if (Math.Max(Math.Max(q, e), Math.Max(h, d)) <= 0f
-                    || float.IsNaN(q + e + h + d)) continue;
+                if (Math.Max(Math.Max(nw, ne), Math.Max(se, sw)) <= 0f
+                    || float.IsNaN(nw + ne + se + sw)) continue;
                 seen = true;
                 // Averaged differences across the square, per pixel of its three-pixel side.
-                double dx = (e - q + h - d) / 6f, dy = (d - q + h - e) / 6f;
+                double dx = (ne - nw + se - sw) / 6f, dy = (sw - nw + se - ne) / 6f;
                 // Each square's gradient magnitude is weighted by its nine-square-pixel area.
                 // Dividing the sum by a step in metres then estimates the edge length, which is
                 // how StepFor compares it with the target.

@@ -367,9 +367,9 @@ public sealed class Mosaic {
     /// Высота в точке кадра, билинейно; <c>NaN</c> — точка вне кадра по вертикали.
     public float At(double px, double py) {
         var frame = Plan.Frame;
-        var widthFraction = (py - frame.OffsetY) / frame.Scale;
+        var mercatorY = (py - frame.OffsetY) / frame.Scale;
         // Also rejects NaN; only the vertical extent is checked because horizontal positions wrap.
-        if (!(widthFraction >= 0 && widthFraction < 1)) return float.NaN;
+        if (!(mercatorY >= 0 && mercatorY < 1)) return float.NaN;
 
         var x = Math.Clamp(Plan.TexelX(px) - Plan.X0 * Terrarium.Size, 0, _width - 1);
         var y = Math.Clamp(Plan.TexelY(py) - Plan.Y0 * Terrarium.Size, 0, _height - 1);

@@ -85,7 +85,7 @@ public static class ProjectPreview
 
         var scan = CardMap.Scan(sources);
         var fit = CardMap.Fit(scan, new SkiaSharp.SKRect(38.4f, 21.6f, 441.6f, 248.4f));
-        var lines = CardMap.Trace(sources, scan, fit);
+        var sketch = CardMap.Trace(sources, scan, fit);
 
         Mosaic? relief = null;
         var plan = TerrainPlan.For(fit, Width, Height);
@@ -128,7 +128,7 @@ public static class ProjectPreview
 
         // Checked before drawing so a cancelled render neither draws nor writes a cache file.
         ct.ThrowIfCancellationRequested();
-        var bytes = Draw(lines, relief, id);
+        var bytes = Draw(sketch, relief, id);
 
         // Only a fully read project with relief (or no relief needed) is stored; a failure to
         // store is reported and turns Stored false.
