@@ -112,7 +112,7 @@ public static class Contours
         var grid = new float[gw * gh];
         for (int j = 0; j < gh; j++)
             for (int i = 0; i < gw; i++)
-                grid[j * gw + i] = relief.At(i * 3, j * 3);
+                grid[j * gw + i] = relief.At(i * TerrainPlan.Cell, j * TerrainPlan.Cell);
         return grid;
     }
 
@@ -136,11 +136,12 @@ public static class Contours
                     || float.IsNaN(nw + ne + se + sw)) continue;
                 seen = true;
                 // Averaged differences across the square, per pixel of its three-pixel side.
-                double dx = (ne - nw + se - sw) / 6f, dy = (sw - nw + se - ne) / 6f;
+                double dx = (ne - nw + se - sw) / (2f * TerrainPlan.Cell),
+                    dy = (sw - nw + se - ne) / (2f * TerrainPlan.Cell);
                 // Each square's gradient magnitude is weighted by its nine-square-pixel area.
                 // Dividing the sum by a step in metres then estimates the edge length, which is
                 // how StepFor compares it with the target.
-                sum += Math.Sqrt(dx * dx + dy * dy) * 3d * 3d;
+                sum += Math.Sqrt(dx * dx + dy * dy) * TerrainPlan.Cell * TerrainPlan.Cell;
             }
         return seen ? sum : null;
     }
@@ -183,7 +184,7 @@ public static class Contours
                 // Example: lo 130, hi 260, step 100 gives levels 2 only; lo -40, hi 90 gives none.
                 int from = Math.Max(1, (int)Math.Floor(lo / step) + 1);
                 int to = (int)Math.Floor(hi / step);
-                float cardX = i * 3f, cardY = j * 3f;
+                float cardX = i * TerrainPlan.Cell, cardY = j * TerrainPlan.Cell;
                 for (int k = from; k <= to; k++)
                 {
                     float level = k * step;
@@ -194,10 +195,10 @@ public static class Contours
                     if (code is 0 or 15) continue;
                     // Edge points are indexed 0 north, 1 east, 2 south, 3 west, and the pairs from
                     // CardMap.Squares pick from these four.
-                    xs[0] = cardX + T(nw, ne, level) * 3f; ys[0] = cardY;
-                    xs[1] = cardX + 3; ys[1] = cardY + T(ne, se, level) * 3f;
-                    xs[2] = cardX + T(sw, se, level) * 3f; ys[2] = cardY + 3;
-                    xs[3] = cardX; ys[3] = cardY + T(nw, sw, level) * 3f;
+                    xs[0] = cardX + T(nw, ne, level) * TerrainPlan.Cell; ys[0] = cardY;
+                    xs[1] = cardX + TerrainPlan.Cell; ys[1] = cardY + T(ne, se, level) * TerrainPlan.Cell;
+                    xs[2] = cardX + T(sw, se, level) * TerrainPlan.Cell; ys[2] = cardY + TerrainPlan.Cell;
+                    xs[3] = cardX; ys[3] = cardY + T(nw, sw, level) * TerrainPlan.Cell;
                     var layer = k % 5 == 0 ? major : minor;
                     foreach (var (from_, to_) in CardMap.Squares[code])
                     {

@@ -36,21 +36,21 @@ public sealed class TerrainPlan {
         => (Frame, Width, Height, Zoom, X0, Y0, Columns, Rows, Slots, _tiles) = (frame, width, height, zoom, x0, y0, columns, rows, slots, tiles);
 
     /// Координата пикселя в текселях карты на зуме плана.
-    internal double TexelX(double px) => (px - Frame.OffsetX) / Frame.Scale * (256d * (1L << Zoom)) - 0.5;
-    internal double TexelY(double py) => (py - Frame.OffsetY) / Frame.Scale * (256d * (1L << Zoom)) - 0.5;
+    internal double TexelX(double px) => (px - Frame.OffsetX) / Frame.Scale * (Terrarium.Size * (1L << Zoom)) - 0.5;
+    internal double TexelY(double py) => (py - Frame.OffsetY) / Frame.Scale * (Terrarium.Size * (1L << Zoom)) - 0.5;
 
     /// <summary>Зум — на ступень грубее масштаба кадра. <c>null</c> — масштаб меньше тайла,
     /// координаты не конечны или тайлов больше предела.</summary>
     public static TerrainPlan For(CardMap.Frame frame, int width, int height) {
         // The negated comparison also rejects a NaN scale; a scale under 256 means the whole map
         // is smaller than one tile.
-        if (width <= 0 || height <= 0 || !(frame.Scale >= 256) || double.IsInfinity(frame.Scale)
+        if (width <= 0 || height <= 0 || !(frame.Scale >= Terrarium.Size) || double.IsInfinity(frame.Scale)
          || !double.IsFinite(frame.OffsetX) || !double.IsFinite(frame.OffsetY))
             return null;
 
         // Example: Scale 4096 gives log2(16) = 4, minus one gives zoom 3, so tiles are fetched one
         // step coarser than the frame's own scale.
-        var zoom = Math.Clamp((int)Math.Floor(Math.Log2(frame.Scale / 256)) - 1, 0, MaxZoom);
+        var zoom = Math.Clamp((int)Math.Floor(Math.Log2(frame.Scale / Terrarium.Size)) - 1, 0, MaxZoom);
         var size = 1L << zoom;
         // Охват решётки с запасом в тексель по краям.
         var probe = new TerrainPlan(frame, width, height, zoom, 0, 0, 0, 0, Array.Empty<int>(), Array.Empty<Tile>());
@@ -95,7 +95,7 @@ public sealed class TerrainPlan {
     /// <summary>
     /// Floor rather than truncation, so texel -1 lands in tile -1 and not tile 0.
     /// </summary>
-    static long FloorDiv(double texel) => (long)Math.Floor(texel / 256);
+    static long FloorDiv(double texel) => (long)Math.Floor(texel / Terrarium.Size);
 }
 
 /// <summary>Тайл рельефа: зум и номер столбца и строки.</summary>

@@ -51,7 +51,7 @@ public static class ProjectPreview
     {
         BaseAddress = new Uri(Environment.GetEnvironmentVariable("RALVOVIA_TILES") is { Length: > 0 } tiles ? tiles : "https://tiles.ralvovia.example/terrarium/"),
         Timeout = TimeSpan.FromSeconds(10),
-        MaxResponseContentBufferSize = 512 << 10,
+        MaxResponseContentBufferSize = Terrarium.MaxPngBytes,
     };
 
     private static readonly TimeSpan TilesDeadline = TimeSpan.FromSeconds(15);
@@ -230,9 +230,9 @@ public static class ProjectPreview
     private static string Key(List<Entry> files)
     {
         var sb = new StringBuilder();
-        // The leading "1.1" and picture size are part of the key, so changing either gives every
-        // project a new key and the old pictures are replaced on the next store.
-        sb.Append(CultureInfo.InvariantCulture, $"1.1 {Width}x{Height}\n");
+        // The card version, the look and the picture size are part of the key, so changing any
+        // gives every project a new key and the old pictures are replaced on the next store.
+        sb.Append(CultureInfo.InvariantCulture, $"{CardMap.Version}.{Look} {Width}x{Height}\n");
         foreach (var f in files)
             sb.Append(CultureInfo.InvariantCulture, $"{f.Name}\t{f.Length}\t{f.WrittenUtc.Ticks}\n");
         // Only the first 16 hex digits (64 bits) of the SHA-256 are kept in the file name.
@@ -310,9 +310,9 @@ public static class ProjectPreview
             for (int i = 0; i < pngs.Length; i++)
             {
                 using var stream = File.OpenRead(TileFile(cacheDir, id, plan.Tiles[i]));
-                // Same 512 KiB ceiling as the HTTP response buffer; an oversized cached tile
-                // forces a fresh download.
-                if (stream.Length > 512 << 10) return null;
+                // Same ceiling as the HTTP response buffer; an oversized cached tile forces a fresh
+                // download.
+                if (stream.Length > Terrarium.MaxPngBytes) return null;
                 pngs[i] = new byte[stream.Length];
                 stream.ReadExactly(pngs[i]);
             }

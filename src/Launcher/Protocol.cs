@@ -58,7 +58,7 @@ public static class Protocol
         if (Exe() is not { } exe) return;
         try
         {
-            if (Registry.CurrentUser.OpenSubKey(@"Software\Classes\ralvovia\shell\open\command") is not { } cmd) return;
+            if (Registry.CurrentUser.OpenSubKey(Key + @"\shell\open\command") is not { } cmd) return;
             var ours = cmd.GetValue("") as string;
             cmd.Close();
             // The command must mention this exact file, so a scheme registered by another install

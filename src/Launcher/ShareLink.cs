@@ -149,7 +149,7 @@ public static class ShareLink
         TryParse(text, out var slug) ? OpenUrl(slug) : IsAccount(text) ? AccountLink : null;
 
     /// <summary>Ссылка ralvovia:// на проект.</summary>
-    public static string OpenUrl(string slug) => "ralvovia://project/" + slug;
+    public static string OpenUrl(string slug) => AppBase + ProjectPath + slug;
 
     /// <summary>
     /// Always uses the bare ralvovia.com host, whichever host the link came from.
