@@ -4,16 +4,11 @@ namespace Ralvovia.Cards;
 
 public static partial class CardMap
 {
-	struct Level
-	{
-		public float Value;
-	}
-
 	/// <summary>
 	/// Where in [a, b] the level crosses. A tie is the middle.
 	/// </summary>
-	static float Crossing(float a, float b, ref Level level) => Math.Abs(b - a) < 1e-7f
-		? .5f : (level.Value - a) / (b - a);
+	static float Crossing(float a, float b, float level) => Math.Abs(b - a) < 1e-7f
+		? .5f : (level - a) / (b - a);
 
 	/// <summary>Pixels between the samples of generated topography.</summary>
 	const int TopoCell = 4;
@@ -44,7 +39,7 @@ public static partial class CardMap
 		Span<float> xs = stackalloc float[4], ys = stackalloc float[4];
 		for (var k = 1; k < TopoLevels; k++)
 		{
-			var level = new Level { Value = (float)(k * 0.96875 / TopoLevels) };
+			var level = (float)(k * 0.96875 / TopoLevels);
 			for (var j = 0; j < gh - 1; j++)
 				for (var i = 0; i < gw - 1; i++)
 				{
@@ -52,14 +47,14 @@ public static partial class CardMap
 						sw = g[(j + 1) * gw + i];
 					// Corner bits and edges as in Contours.Trace: nw 8, ne 4, se 2, sw 1; edges
 					// 0 north, 1 east, 2 south, 3 west.
-					var code = (nw >= level.Value ? 8 : 0) | (ne >= level.Value ? 4 : 0)
-						| (se >= level.Value ? 2 : 0) | (sw >= level.Value ? 1 : 0);
+					var code = (nw >= level ? 8 : 0) | (ne >= level ? 4 : 0)
+						| (se >= level ? 2 : 0) | (sw >= level ? 1 : 0);
 					if (code is 0 or 15) continue;
 					float x = i * TopoCell, y = j * TopoCell;
-					xs[0] = x + Crossing(nw, ne, ref level) * TopoCell; ys[0] = y;
-					xs[1] = x + TopoCell; ys[1] = y + Crossing(ne, se, ref level) * TopoCell;
-					xs[2] = x + Crossing(sw, se, ref level) * TopoCell; ys[2] = y + TopoCell;
-					xs[3] = x; ys[3] = y + Crossing(nw, sw, ref level) * TopoCell;
+					xs[0] = x + Crossing(nw, ne, level) * TopoCell; ys[0] = y;
+					xs[1] = x + TopoCell; ys[1] = y + Crossing(ne, se, level) * TopoCell;
+					xs[2] = x + Crossing(sw, se, level) * TopoCell; ys[2] = y + TopoCell;
+					xs[3] = x; ys[3] = y + Crossing(nw, sw, level) * TopoCell;
 					foreach (var (from, to) in Squares[code])
 					{
 						path.MoveTo(xs[from], ys[from]);

@@ -195,7 +195,7 @@ public static class Terrarium {
             var line = raw.AsSpan(row * stride + 1, pixels);
             // For the first row the zeroed current buffer stands in for the row above, as PNG
             // filtering requires.
-            var above = row > 0 ? raw.AsSpan((row - 1) * stride + 1, pixels) : (Span<byte>)current;
+            var above = row > 0 ? raw.AsSpan((row - 1) * stride + 1, pixels) : current;
             var filter = raw[row * stride];
             switch (filter) {
                 case 0: break;

@@ -47,9 +47,9 @@ public static class Uninstall
     {
         get
         {
-            string text = "Также удалить настройки, список проектов, избранное и историю версий проектов";
             long size = SettingsSize;
-            return text + (size > 0 ? $" ({Shares.FormatSize(size)})" : "");
+            return "Также удалить настройки, список проектов, избранное и историю версий проектов" +
+                (size > 0 ? $" ({Shares.FormatSize(size)})" : "");
         }
     }
 
